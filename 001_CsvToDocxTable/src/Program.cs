@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
 using Xceed.Words.NET;
 
 namespace CsvToDocxTable
@@ -18,6 +17,7 @@ namespace CsvToDocxTable
 		static FileInfo docx; //-f dest            - 2. Путь к создаваемому файлу                          | обязательно
 
 		static List<FileInfo> csvs; //-c file01.csv file02.csv file# - 3. Пути к таблицам                                 | по умолчанию, пустое
+		static List<FileInfo> dcsvs; //Таблицы, удаляемые после сохранения документа
 
 		static DocX document; //Документ-шаблон
 		static bool start;  //-s                  - 4. Если этот флаг указан, то документ будет открыт   | опционально
@@ -58,6 +58,7 @@ namespace CsvToDocxTable
 			tmpl = null;
 			docx = null;
 			csvs = new List<FileInfo>();
+			dcsvs = new List<FileInfo>();
 			rtxts = new Dictionary<string, string>();
 			start = false;
 			merge = false;
@@ -168,7 +169,7 @@ namespace CsvToDocxTable
 				var data = File.ReadAllLines(csv.FullName);
 				if (delcs)
 				{
-					csv.Delete();
+					dcsvs.Add(csv);
 				}
 
 				Formatting[] formatings = new Formatting[row.ColumnCount];
@@ -195,7 +196,7 @@ namespace CsvToDocxTable
 					var newrow = table.InsertRow(row, true);
 				}
 
-				Parallel.For(0, data.Length, i =>
+				for (int i = 0; i < data.Length; i++)
 				{
 					var newrow = table.Rows[i + 1];
 					var cels = data[i].Split('~');
@@ -209,7 +210,7 @@ namespace CsvToDocxTable
 						else
 							newrow.Cells[j].Paragraphs.First().Append(cels[j]);
 					}
-				});
+				}
 			}
 		}
 
@@ -281,10 +282,10 @@ namespace CsvToDocxTable
 
 						do
 						{
-							row.Cells[j].Paragraphs.First().Remove(false);
+							row.Cells[start].Paragraphs.First().Remove(false);
 							start -= 1;
 						}
-						while (row.Cells[j].Paragraphs[0].Text.Equals(hmerge));
+						while (row.Cells[start].Paragraphs[0].Text.Equals(hmerge));
 
 						row.MergeCells(start, end);
 						Console.WriteLine(String.Format("column[{0}] MergeCells({1}, {2})", j, start, end));
@@ -299,6 +300,8 @@ namespace CsvToDocxTable
 			{
 				document.SaveAs(docx.FullName);
 			}
+			foreach (var csv in dcsvs)
+				csv.Delete();
 			if (start)
 			{
 				Process.Start(docx.FullName);

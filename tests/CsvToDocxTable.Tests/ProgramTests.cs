@@ -86,7 +86,10 @@ namespace CsvToDocxTable.Tests
 		public void DeletesTheCsvFiles()
 		{
 			var staff = Csv("tbl_Staff.csv", "Ann");
-			Run(Template(TableOf("Staff", 1, RowOf(Para("Name")), RowOf(Para("x")))), "-c", staff, "-d");
+			var template = Template(TableOf("Staff", 1, RowOf(Para("Name")), RowOf(Para("x"))));
+			Run(template, "-c", staff, "-d", "-f", PathOf("none/out.docx"));
+			Assert.True(File.Exists(staff));
+			Run(template, "-c", staff, "-d");
 			Assert.False(File.Exists(staff));
 		}
 
@@ -94,12 +97,13 @@ namespace CsvToDocxTable.Tests
 		public void MergesMarkedCellsUpAndLeft()
 		{
 			var grid = Csv("tbl_Grid.csv", "a~b~c", "#^#~d~e", "#^#~f~g", "h~#<#~#<#");
-			Run(Template(TableOf("Grid", 3, RowOf(Para("A"), Para("B"), Para("C")), RowOf(Para("x"), Para("x"), Para("x")))), "-c", grid, "-m");
+			var output = Run(Template(TableOf("Grid", 3, RowOf(Para("A"), Para("B"), Para("C")), RowOf(Para("x"), Para("x"), Para("x")))), "-c", grid, "-m");
 			var rows = Read().Descendants<TableRow>().ToList();
 			Assert.Equal(new[] { MergedCellValues.Restart, MergedCellValues.Continue, MergedCellValues.Continue }, rows.Skip(1).Take(3).Select(r => r.GetFirstChild<TableCell>().TableCellProperties.VerticalMerge.Val.Value));
 			var merged = Assert.Single(rows[4].Elements<TableCell>());
 			Assert.Equal("h", merged.InnerText);
 			Assert.Equal(3, merged.TableCellProperties.GridSpan.Val.Value);
+			Assert.Contains("column[2] MergeCells(0, 2)", output);
 		}
 
 		[Fact]
