@@ -42,7 +42,7 @@ namespace CsvToDocxTable.Tests
 		string Run(string template, params string[] args)
 		{
 			var start = new ProcessStartInfo("mono") { RedirectStandardOutput = true, RedirectStandardError = true };
-			start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "../../../../../001_CsvToDocxTable/bin/Debug/net48/CsvToDocxTable.exe"));
+			start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, "../../../../../CsvToDocxTable/bin/Debug/net48/CsvToDocxTable.exe"));
 			foreach (var arg in new[] { "-t", template, "-f", PathOf("out.docx") }.Concat(args))
 				start.ArgumentList.Add(arg);
 			start.Environment["LANG"] = "C.UTF-8";
