@@ -13,7 +13,7 @@ namespace CsvToDocxTable
 		static string hmerge = "#<#";
 		static string vmerge = "#^#";
 
-		static FileInfo tmpl; //-t tmplage        - 1. Путь к файлу шаблона                               | обязательно
+		static FileInfo tmpl; //-t template       - 1. Путь к файлу шаблона                               | обязательно
 		static FileInfo docx; //-f dest            - 2. Путь к создаваемому файлу                          | обязательно
 
 		static List<FileInfo> csvs; //-c file01.csv file02.csv file# - 3. Пути к таблицам                                 | по умолчанию, пустое
@@ -193,7 +193,7 @@ namespace CsvToDocxTable
 
 				for (int i = 0; i < data.Length; i++)
 				{
-					var newrow = table.InsertRow(row, true);
+					table.InsertRow(row, true);
 				}
 
 				for (int i = 0; i < data.Length; i++)
